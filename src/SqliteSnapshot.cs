@@ -41,7 +41,7 @@ namespace BackupBox.Common {
                     // ReadWrite sharing lets the check run while another process writes.
                     if (fs.Read(buf, 0, 16) < 16) return false;
                     return buf[0] == 'S' && buf[1] == 'Q' && buf[2] == 'L'
-                        && buf[3] == 'i' && buf[4] == 't' && buf[5] == 'e' && buf[6] == 0;
+                        && buf[3] == 'i' && buf[4] == 't' && buf[5] == 'e' && buf[15] == 0;
                 }
             } catch { return false; }
         }
