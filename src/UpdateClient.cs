@@ -131,9 +131,10 @@ namespace BackupBox.Common {
                     err = "程序目录里没有 " + UpdaterExe;
                     return false;
                 }
-                string copy = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(zip)), UpdaterExe);
+                zip = Path.GetFullPath(zip);
+                string copy = Path.Combine(Path.GetDirectoryName(zip), UpdaterExe);
                 File.Copy(updater, copy, true);
-                string args = Quote(Path.GetFullPath(zip)) + " " + Quote(appDir) + " " + Quote(mainExe)
+                string args = Quote(zip) + " " + Quote(appDir) + " " + Quote(mainExe)
                               + " " + Process.GetCurrentProcess().Id;
                 Process.Start(new ProcessStartInfo(copy, args) {
                     UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(copy)
