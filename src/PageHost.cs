@@ -135,6 +135,8 @@ namespace BackupBox.Common {
             Stack s = new Stack { Dock = DockStyle.Top, AutoSize = true,
                 AutoSizeMode = AutoSizeMode.GrowAndShrink };
             body.Controls.Add(s);
+            // The last child docks topmost; at index 0 the new stack docks below the earlier ones.
+            s.BringToFront();
             return s;
         }
 

@@ -21,8 +21,15 @@ namespace BackupBox.Common {
                 DefaultTimeout = 10,
                 Pooling = false
             };
+            // A builder for the destination too keeps a ';' or '=' in its path part of the path.
+            var dcsb = new SQLiteConnectionStringBuilder {
+                DataSource = destPath,
+                Version = 3,
+                Pooling = false
+            };
+            dcsb["New"] = true;
             using (var src = new SQLiteConnection(csb.ToString()))
-            using (var dst = new SQLiteConnection("Data Source=" + destPath + ";Version=3;New=True;Pooling=False")) {
+            using (var dst = new SQLiteConnection(dcsb.ToString())) {
                 src.Open();
                 dst.Open();
                 // -1 copies all pages in one step. Failures propagate, and a partial destination

@@ -546,6 +546,7 @@ namespace BackupBox.Common {
             set {
                 _caption = value ?? "";
                 SyncName();
+                Invalidate();
             }
         }
 

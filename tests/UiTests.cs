@@ -33,6 +33,18 @@ namespace BackupBox.Common.Tests {
         }
 
         [Fact]
+        public void StacksOnOnePageShowInTheOrderAdded() {
+            var host = new PageHost { Size = new Size(900, 600) };
+            Stack first = host.AddStack("jobs", "任务");
+            Stack second = host.AddStack("jobs", "任务");
+            first.Add(new Panel { Height = 40 });
+            second.Add(new Panel { Height = 40 });
+            host.ShowPage("jobs");
+            first.Parent.PerformLayout();
+            Assert.True(first.Top < second.Top);
+        }
+
+        [Fact]
         public void RelabelKeepsOrderAndTabSelectionNavigates() {
             var host = new PageHost();
             host.Page("a", "A");
