@@ -12,7 +12,7 @@ namespace BackupBox.Common {
         /// Painted over the tab strip. The TabControl still owns selection and keys, while the rail
         /// draws the rows and takes the clicks.
         /// </summary>
-        private readonly PageHost.RailSkin _rail;
+        private readonly RailSkin _rail;
         private const int Border = 4;
 
         private readonly TabControl _tabsCtl = new TabControl();
@@ -53,17 +53,17 @@ namespace BackupBox.Common {
             _tabsCtl.Leave += delegate { InvalidateRail(); };
             Controls.Add(_tabsCtl);
 
-            _rail = new PageHost.RailSkin(this);
+            _rail = new RailSkin(this);
             Controls.Add(_rail);
             LayoutRail();
         }
 
         // One nav row: the tab item size plus a 4px gutter.
-        private int Pitch { get { return _tabsCtl.ItemSize.Width + 4; } }
+        private int Pitch { get { return _tabsCtl.ItemSize.Width + Border; } }
         /// <summary>
         /// Rail width: 208 + 4 = 212 px. Pitch works the same way: 36 + 4 = 40 px per row.
         /// </summary>
-        private int Thickness { get { return _tabsCtl.ItemSize.Height + 4; } }
+        private int Thickness { get { return _tabsCtl.ItemSize.Height + Border; } }
 
         public void AddPage(string key, string label) {
             TabPage tp;
@@ -80,7 +80,6 @@ namespace BackupBox.Common {
         private void EnsureTab(string key, string title) {
             if (!_tabs.ContainsKey(key)) AddPage(key, title);
         }
-        // ---- <main> sections ----------------------------------------------
 
         // Tabs add themselves lazily on first use, so the key list starts
         // empty and grows in navigation order.
