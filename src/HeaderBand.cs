@@ -68,11 +68,10 @@ namespace BackupBox.Common {
             Graphics g = e.Graphics;
             g.Clear(Theme.Nav);
             Theme.Smooth(g);
-            Bitmap m = _mark;
-            if (m != null)
-                g.DrawImage(m, new Rectangle(22,
+            if (_mark != null)
+                g.DrawImage(_mark, new Rectangle(22,
                     (Height - MarkPx) / 2, MarkPx, MarkPx),
-                    new Rectangle(0, 0, m.Width, m.Height), GraphicsUnit.Pixel);
+                    new Rectangle(0, 0, _mark.Width, _mark.Height), GraphicsUnit.Pixel);
             // Title and subtitle leave 400 px free on the right for the status block, clamped to 0
             // on narrow windows. Ellipsis trims what does not fit.
             Rectangle tr = new Rectangle(66, 12,
