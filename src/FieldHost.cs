@@ -51,7 +51,7 @@ namespace BackupBox.Common
             LayoutInput();
         }
 
-        protected override void OnSizeChanged(System.EventArgs e)
+        protected override void OnSizeChanged(EventArgs e)
         {
             base.OnSizeChanged(e);
             LayoutInput();

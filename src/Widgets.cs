@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Drawing;
 using System.Drawing.Drawing2D;
@@ -906,8 +907,8 @@ namespace BackupBox.Common {
 
         // 原地同步表格行：只更新值有变化的单元格，多余行从末尾删除。
         // 刷新不清零已排序的列头 Glyph、不丢用户选择。
-        public static void SyncRows(DataGridView g, System.Collections.Generic.IList<object[]> rows,
-                                    System.Collections.Generic.IList<object> tags = null)
+        public static void SyncRows(DataGridView g, IList<object[]> rows,
+                                    IList<object> tags = null)
         {
             // A null grid or row list is a no-op.
             if (g == null || rows == null) return;
@@ -939,7 +940,7 @@ namespace BackupBox.Common {
         {
             if (v == null) return "";
             // Falls back to ToString if conversion throws.
-            try { return Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture); }
+            try { return Convert.ToString(v, CultureInfo.InvariantCulture); }
             catch { return v.ToString(); }
         }
 
