@@ -146,11 +146,11 @@ namespace BackupBox.Common {
             _btnApply.Enabled = false;
 
             // The URL is read on the UI thread and captured. The worker thread never touches _url.
-            string base_ = BaseUrl();
+            string baseUrl = BaseUrl();
             new Thread(() => {
                 UpdateManifest m;
                 string err;
-                bool ok = UpdateClient.Fetch(base_, _o.App, out m, out err);
+                bool ok = UpdateClient.Fetch(baseUrl, _o.App, out m, out err);
                 // The result is marshalled back to the UI thread. If the panel is gone, Post drops
                 // it.
                 Post(() => EndCheck(ok, m, err, silent));
@@ -232,7 +232,7 @@ namespace BackupBox.Common {
             _prog.Value = 0;
             SetState(Theme.Info, "正在下载…");
 
-            string base_ = BaseUrl();
+            string baseUrl = BaseUrl();
             new Thread(() => {
                 string zip;
                 string err;
@@ -249,7 +249,7 @@ namespace BackupBox.Common {
                         SetDetail("已下载 " + Util.HumanSize(got) + " / " + Util.HumanSize(total));
                     });
                 };
-                if (UpdateClient.Download(base_, _o.App, m, _o.DownloadDir, progress, out zip, out err)) {
+                if (UpdateClient.Download(baseUrl, _o.App, m, _o.DownloadDir, progress, out zip, out err)) {
                     Post(() => AfterDownload(zip, m));
                     return;
                 }
